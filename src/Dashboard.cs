@@ -25,7 +25,7 @@ namespace Purgo
             View = View.Details, Dock = DockStyle.Fill, FullRowSelect = true, HideSelection = false,
             MultiSelect = true, VirtualMode = true
         };
-        private readonly Button system = new Button { AutoSize = true };
+        private readonly Button system = new Button { Text = "Открыть в Windows", AutoSize = true };
         private readonly Button recycle = new Button { Text = "В Корзину…", AutoSize = true };
         private readonly Label status = new Label { AutoSize = true, Anchor = AnchorStyles.Left };
         private readonly string[] titles = { "Диски", "Программы", "Следы программ", "Большие файлы", "Автозапуск", "Активность" };
