@@ -66,7 +66,6 @@ namespace Purgo
             header.Controls.Add(search);
             header.Controls.Add(refresh);
             layout.Controls.Add(header, 0, 0);
-            layout.Controls.Add(list, 0, 1);
             list.Columns.Add("Название");
             list.Columns.Add("Подробности");
             list.Columns.Add("Размер");
@@ -104,6 +103,7 @@ namespace Purgo
                 list.Columns[1].Width = width - list.Columns[0].Width - 100;
                 list.Columns[2].Width = 100;
             };
+            layout.Controls.Add(list, 0, 1);
             system.Click += (s, e) => OpenSystem();
             recycle.Click += (s, e) => RecycleSelected();
             list.SelectedIndexChanged += (s, e) => recycle.Enabled = list.SelectedIndices.Count > 0;
