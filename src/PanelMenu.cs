@@ -66,12 +66,12 @@ namespace Purgo
                 layout.Controls.Add(bars[i], 0, row + 1);
                 layout.SetColumnSpan(bars[i], 2);
             }
-            var open_button = new Button { Text = "Открыть Purgo", AutoSize = true, Anchor = AnchorStyles.Left };
-            open_button.Click += (s, e) => open(Page.Disk);
-            var quit_button = new Button { Text = "Выйти", AutoSize = true, Anchor = AnchorStyles.Right };
-            quit_button.Click += (s, e) => quit();
-            layout.Controls.Add(open_button, 0, 7);
-            layout.Controls.Add(quit_button, 1, 7);
+            var openButton = new Button { Text = "Открыть Purgo", AutoSize = true, Anchor = AnchorStyles.Left };
+            openButton.Click += (s, e) => open(Page.Disk);
+            var quitButton = new Button { Text = "Выйти", AutoSize = true, Anchor = AnchorStyles.Right };
+            quitButton.Click += (s, e) => quit();
+            layout.Controls.Add(openButton, 0, 7);
+            layout.Controls.Add(quitButton, 1, 7);
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             Deactivate += (s, e) => Hide();
