@@ -106,11 +106,11 @@ static class Inventory
 
                 foreach (string subName in key.GetSubKeyNames())
                 {
-                    using RegistryKey? value = key.OpenSubKey(subName);
-                    if (value == null) continue;
-                    string? displayName = value.GetValue("DisplayName") as string;
-                    string? version = value.GetValue("DisplayVersion") as string;
-                    string? publisher = value.GetValue("Publisher") as string;
+                    using RegistryKey? subKey = key.OpenSubKey(subName);
+                    if (subKey == null) continue;
+                    string? displayName = subKey.GetValue("DisplayName") as string;
+                    string? version = subKey.GetValue("DisplayVersion") as string;
+                    string? publisher = subKey.GetValue("Publisher") as string;
                     // Rows without a DisplayName are skipped, and a subkey seen in both views or
                     // hives is listed once.
                     if (string.IsNullOrEmpty(displayName) || !seen.Add(subName + "|" + displayName + "|" + version)) continue;
@@ -118,7 +118,7 @@ static class Inventory
                     // EstimatedSize is taken as KiB; the upper bound keeps the value times 1024
                     // below long.MaxValue, and zero, negative or non-numeric values leave the size
                     // null.
-                    long? size = long.TryParse(Convert.ToString(value.GetValue("EstimatedSize")), out parsed) && parsed > 0 && parsed <= unchecked((long)0x1FFFFFFFFFFFFFul) ? parsed * 1024L : null;
+                    long? size = long.TryParse(Convert.ToString(subKey.GetValue("EstimatedSize")), out parsed) && parsed > 0 && parsed <= unchecked((long)0x1FFFFFFFFFFFFFul) ? parsed * 1024L : null;
                     rows.Add(new Entry(displayName, string.Join(" · ", new[] { publisher, version }.Where(s => !string.IsNullOrEmpty(s))), size, null));
                 }
             }
