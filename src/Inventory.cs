@@ -118,7 +118,7 @@ static class Inventory
                     // EstimatedSize is taken as KiB; the upper bound keeps the value times 1024
                     // below long.MaxValue, and zero, negative or non-numeric values leave the size
                     // null.
-                    long? size = long.TryParse(Convert.ToString(subKey.GetValue("EstimatedSize")), out parsed) && parsed > 0 && parsed <= unchecked((long)0x1FFFFFFFFFFFFFul) ? parsed * 1024L : null;
+                    long? size = long.TryParse(Convert.ToString(subKey.GetValue("EstimatedSize")), out parsed) && parsed > 0 && parsed <= long.MaxValue / 1024 ? parsed * 1024L : null;
                     rows.Add(new Entry(displayName, string.Join(" · ", new[] { publisher, version }.Where(s => !string.IsNullOrEmpty(s))), size, null));
                 }
             }
