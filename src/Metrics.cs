@@ -62,7 +62,7 @@ sealed class Metrics
             // The first call only records a baseline, and equal totals would divide by zero.
             if (totalBefore != 0 && total > totalBefore)
             {
-                Percent[2] = Math.Max(0, Math.Min(100, (int)Math.Round(100.0 * (1.0 - (double)(idle - idleBefore) / (double)(total - totalBefore)))));
+                Percent[2] = Math.Max(0, Math.Min(100, (int)Math.Round(100.0 * (1.0 - (double)(idle - idleBefore) / (total - totalBefore)))));
                 Values[2] = Percent[2] + "%";
             }
             idleBefore = idle;
