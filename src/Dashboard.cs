@@ -172,10 +172,9 @@ namespace Purgo
             status.Text = "Сканирую…";
             try
             {
-                var load = Task.Run(() => Inventory.Read(page, job.Token), job.Token);
                 // The await resumes on the UI thread, so all, Filter and status are only touched
                 // from that thread.
-                var result = await load;
+                var result = await Task.Run(() => Inventory.Read(page, job.Token), job.Token);
                 if (job.IsCancellationRequested)
                     return;
                 all = result;
